@@ -67,6 +67,7 @@ namespace Belbeno.Oik.Web
             services.AddSpaStaticFiles(configuration => { configuration.RootPath = "ClientApp/build"; });
 
             // Dependency Injection - Services
+            services.AddHttpContextAccessor();
             services.AddSingleton<AppBuildInfo>();
             services.AddSingleton<UserService>();
             services.AddScoped<IReportResolver, TelerikReportResolver>();

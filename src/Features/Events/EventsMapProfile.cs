@@ -10,9 +10,9 @@ namespace Belbeno.Oik.Web.Features.Events
         /// </summary>
         public EventsMapProfile()
         {
-            CreateMap<Tm.Interfaces.TmEventElix, QueryElix.Response.Dto>();
-            CreateMap<Tm.Interfaces.TmEvent, QueryLatest.Response.Dto>();
-            CreateMap<Tm.Interfaces.TmEvent, QueryArchive.Response.Dto>();
+            CreateMap<Belbeno.Oik.Tm.Interfaces.TmEventElix, QueryElix.Response.Dto>();
+            CreateMap<Belbeno.Oik.Tm.Interfaces.TmEvent, QueryLatest.Response.Dto>();
+            CreateMap<Belbeno.Oik.Tm.Interfaces.TmEvent, QueryArchive.Response.Dto>();
         }
     }
 }
