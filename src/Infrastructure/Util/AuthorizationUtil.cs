@@ -31,7 +31,7 @@ namespace Belbeno.Oik.Web.Infrastructure.Util
         /// signatures to match.
         /// </summary>
         private static SymmetricSecurityKey GenerateSecurityKey() =>
-            new SymmetricSecurityKey(Encoding.UTF8.GetBytes(TokenIssuer + "!" + RandomGuid));
+            new SymmetricSecurityKey(Encoding.UTF8.GetBytes(TokenIssuer + "!" + RandomGuid + "!" + TokenAudience));
 
         public static string GenerateToken(ClaimsIdentity identity)
         {
