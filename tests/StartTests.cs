@@ -35,10 +35,12 @@ namespace Belbeno.Oik.Web.Tests
         [Fact]
         public void ConnectionStrings()
         {
-            var config = new OikConfig { Host = "a", Tm = "T", Rb = "R", BackupHost = "", BackupTm = "U" };
+            var config = new OikConfig { Host = "a", Tm = "T", Rb = "R", BackupHost = "", BackupTm = "U", BackupRb = "V" };
             Assert.Equal("a\\T", TmStartup.CreateTmConnectionString(config));
+            Assert.Equal("a\\R", TmStartup.CreateRbConnectionString(config));
             config.BackupHost = "b";
             Assert.Equal("a\\T{b\\U}", TmStartup.CreateTmConnectionString(config));
+            Assert.Equal("a\\R{b\\V}", TmStartup.CreateRbConnectionString(config));
         }
     }
 }

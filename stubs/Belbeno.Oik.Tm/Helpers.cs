@@ -3,7 +3,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Belbeno.Oik.Tm.Interfaces;
-using Belbeno.Oik.Tm.Utils;
 
 namespace Belbeno.Oik.Tm.Helpers
 {
@@ -13,7 +12,6 @@ namespace Belbeno.Oik.Tm.Helpers
         private          int        _rbPort;
 
         public IOikDataApi          OikDataApi    { get; }
-        public ITmsApi              TmsApi        { get; }
         public ICommonServerService ServerService { get; }
         public int                  TmCid         { get; private set; }
         public int                  RbCid         { get; private set; }
@@ -22,7 +20,6 @@ namespace Belbeno.Oik.Tm.Helpers
         public CommonInfrastructure(IOikDataApi api, ITmsApi tms, IOikSqlApi sql, ICommonServerService serverService)
         {
             OikDataApi    = api;
-            TmsApi        = tms;
             _sql          = sql;
             ServerService = serverService;
             api.SetInfrastructure(this);

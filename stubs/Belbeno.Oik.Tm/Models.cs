@@ -41,11 +41,6 @@ namespace Belbeno.Oik.Tm.Interfaces
         public int ToSqlTma() => unchecked((Ch << 24) | (Rtu << 16) | Point);
 
         public override string ToString() => $"{Ch}:{Rtu}:{Point}";
-
-        public override bool Equals(object obj) =>
-            obj is TmAddr other && other.Type == Type && other.Ch == Ch && other.Rtu == Rtu && other.Point == Point;
-
-        public override int GetHashCode() => HashCode.Combine(Type, Ch, Rtu, Point);
     }
 
     public abstract class TmTag
