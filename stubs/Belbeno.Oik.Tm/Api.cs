@@ -47,7 +47,7 @@ namespace Belbeno.Oik.Tm.Api
         {
             await db.ExecuteAsync(
                 @"INSERT INTO tm_events (type, importance, text, state, username, tm_type, ch, rtu, point, class_id)
-                  SELECT @Type, COALESCE(MAX(s.importance), 0), @Text, @State, @Username, @TmType, @Ch, @Rtu, @Point, MAX(s.class_id)
+                  SELECT @Type, COALESCE(s.importance, 0), @Text, @State, @Username, @TmType, @Ch, @Rtu, @Point, s.class_id
                   FROM (SELECT 1) AS one LEFT JOIN tm_statuses AS s ON s.ch = @Ch AND s.rtu = @Rtu AND s.point = @Point AND @TmType = 1",
                 new
                 {
@@ -323,9 +323,10 @@ namespace Belbeno.Oik.Tm.Api
         private async Task<IEnumerable<T>> QueryTags<T>(string table, List<string> where, object parameters, Func<TmAddr, T> create)
             where T : TmTag
         {
-            await using var db = Open();
-            var addrs = await db.QueryAsync<(int, int, int)>(
-                $"SELECT ch, rtu, point FROM {table} WHERE {string.Join(" AND ", where)} ORDER BY ch, rtu, point", parameters);
+            IEnumerable<(int, int, int)> addrs;
+            await using (var db = Open())
+                addrs = await db.QueryAsync<(int, int, int)>(
+                    $"SELECT ch, rtu, point FROM {table} WHERE {string.Join(" AND ", where)} ORDER BY ch, rtu, point", parameters);
             var type = typeof(T) == typeof(TmStatus) ? TmType.Status : TmType.Analog;
             var tags = addrs.Select(a => create(new TmAddr(type, a.Item1, a.Item2, a.Item3))).ToList();
             await UpdateTagsPropertiesAndClassData(tags);

@@ -115,12 +115,12 @@ namespace Belbeno.Oik.Web.Infrastructure.Services
 
         public Task StopAsync(CancellationToken cancellationToken)
         {
-            foreach (var (sessionId, infr) in _sessions)
+            foreach (var infr in _sessions.Values)
             {
                 Tms.Terminate(infr.TmCid, infr.RbCid);
                 infr.TerminateTm();
-                _sessions.TryRemove(sessionId, out _);
             }
+            _sessions.Clear();
             return Task.CompletedTask;
         }
     }
