@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Belbeno.Oik.Web.Tests
@@ -99,6 +100,9 @@ namespace Belbeno.Oik.Web.Tests
             Assert.Equal(A, (string) byAnalog.Single()["id"]);
             Assert.Null(byAnalog.Single()["userId"]);
             Assert.Empty((await (await _oik.Viewer()).GetJson("api/scheme/find/s/1:1:1"))["sch"]!);
+            // scheme 30 has no document row
+            foreach (var url in new[] { "api/scheme/find/s/1:1:2", "api/scheme/find/a/1:1:2" })
+                Assert.Equal(JTokenType.Null, (await admin.GetJson(url))["sch"]!.Single()["id"]!.Type);
             var malformed = await admin.GetAsync("api/scheme/find/s/1:1");
             Assert.Equal(HttpStatusCode.BadRequest, malformed.StatusCode);
             Assert.Contains("1:1", await malformed.Content.ReadAsStringAsync());

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Belbeno.Oik.Web.Tests
@@ -51,8 +52,10 @@ namespace Belbeno.Oik.Web.Tests
         {
             var admin = await _oik.Admin();
             var active = (await admin.GetJson("api/placards"))["pl"]!;
-            Assert.Equal(new[] { "Работа", "Заземлено" }, active.Select(p => (string) p["typN"]));
+            Assert.Equal(new[] { "Работа", "Заземлено", "Заземлено" }, active.Select(p => (string) p["typN"]));
             Assert.Equal(("00000000-0000-0000-0000-00000000000a", "Схема ПС"), ((string) active[0]!["schId"], (string) active[0]!["schN"]));
+            // a placard on a scheme with no document row has no scheme id
+            Assert.Equal(JTokenType.Null, active[2]!["schId"]!.Type);
             var types = (await admin.GetJson("api/placards/types"))["pl"]!;
             Assert.Equal(new[] { 1, 2 }, types.Select(t => (int) t["id"]));
             Assert.Equal("<svg>G</svg>", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String((string) types[0]!["icon"])));

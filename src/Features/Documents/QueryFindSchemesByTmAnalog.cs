@@ -37,8 +37,11 @@ namespace Belbeno.Oik.Web.Features.Documents
 
             public class Dto
             {
+                /// <summary>
+                /// Nullable: a binding whose scheme has no document row gets NULL through the LEFT JOINs.
+                /// </summary>
                 [JsonProperty("id")]
-                public Guid Id { get; set; }
+                public Guid? Id { get; set; }
                 
                 [JsonProperty("n")]
                 public string Name { get; set; }

@@ -35,7 +35,10 @@ namespace Belbeno.Oik.Web.Features.Documents
 
       public class Dto
       {
-        [JsonProperty("id")] public Guid Id { get; set; }
+        /// <summary>
+        /// Nullable: a binding whose scheme has no document row gets NULL through the LEFT JOINs.
+        /// </summary>
+        [JsonProperty("id")] public Guid? Id { get; set; }
         [JsonProperty("n")] public string Name { get; set; }
         /// <summary>
         /// UserId and GroupId are read only for the access check and are kept out of the JSON.

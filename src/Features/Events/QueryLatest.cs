@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -58,9 +59,9 @@ namespace Belbeno.Oik.Web.Features.Events
                 // behind the current position.
                 var elix = await infr.OikDataApi.GetCurrentEventsElix();
                 // The start keeps R and moves M back by Quantity. For example M = 500 and Quantity
-                // = 10 gives 490. If M is below Quantity, the ulong subtraction wraps around
-                // instead of going negative. The second tuple item, the new counter, is discarded.
-                var (events, _) = await infr.OikDataApi.GetCurrentEvents(new TmEventElix(elix.R, elix.M - (ulong)request.Quantity!.Value));
+                // = 10 gives 490. If M is below Quantity, the start stops at 0. The second tuple
+                // item, the new counter, is discarded.
+                var (events, _) = await infr.OikDataApi.GetCurrentEvents(new TmEventElix(elix.R, elix.M - Math.Min(elix.M, (ulong)request.Quantity!.Value)));
 
                 return new Response
                 {

@@ -55,10 +55,10 @@ namespace Belbeno.Oik.Web.Features.Placards
                 
                 /// <summary>
                 /// Filled through LEFT JOINs, so a placard whose scheme has no document row gets
-                /// NULL here; with a non-nullable Guid that NULL cannot be mapped.
+                /// NULL here; nullable so that it is not shown as an all-zero id.
                 /// </summary>
                 [JsonProperty("schId")]
-                public Guid LocationSchemeId { get; set; }
+                public Guid? LocationSchemeId { get; set; }
                 
                 [JsonProperty("schN")]
                 public string LocationScheme { get; set; }
