@@ -74,10 +74,7 @@ namespace Belbeno.Oik.Web.Features.Retro
                         break;
 
                     case Request.Interval.Tomorrow:
-                        // Here end holds today's midnight only briefly, so start can be set to
-                        // tomorrow's midnight; it is overwritten on the next line.
-                        end = DateTime.Today;
-                        start = end.AddDays(1);
+                        start = DateTime.Today.AddDays(1);
                         end = start.Date.AddDays(1).AddTicks(-1);
                         break;
 
