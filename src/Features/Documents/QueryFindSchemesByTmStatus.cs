@@ -64,9 +64,9 @@ namespace Belbeno.Oik.Web.Features.Documents
         var tmStatus = TmTagsParser.ParseTmStatus(request.Status);
 
         var user = _userService.GetCurrentUserInfo();
-        var c = _userService.GetCurrentUserInfrastructure();
+        var infr = _userService.GetCurrentUserInfrastructure();
 
-        using var sql = c.CreateOikSqlConnection();
+        using var sql = infr.CreateOikSqlConnection();
         await sql.OpenAsync(cancellationToken);
 
         // DISTINCT collapses a diagram bound to the same signal several times into one row;

@@ -40,9 +40,9 @@ namespace Belbeno.Oik.Web.Features.Documents
       public async Task<byte[]> Handle(Request request, CancellationToken cancellationToken)
       {
         var user = _userService.GetCurrentUserInfo();
-        var c = _userService.GetCurrentUserInfrastructure();
+        var infr = _userService.GetCurrentUserInfrastructure();
         
-        using var sql = c.CreateOikSqlConnection();
+        using var sql = infr.CreateOikSqlConnection();
         await sql.OpenAsync(cancellationToken);
         
         // The LEFT JOIN keeps the owner columns even when no PDF row exists.
@@ -51,22 +51,22 @@ namespace Belbeno.Oik.Web.Features.Documents
                          "  LEFT JOIN oik_doc_pdf AS pdf ON doc.id = pdf.id " +
                          "WHERE doc.id = @Id";
         
-        var scheme = await sql.DbConnection.QueryFirstOrDefaultAsync<(byte[] Content, int? UserId, int? GroupId)>(q, new
+        var pdf = await sql.DbConnection.QueryFirstOrDefaultAsync<(byte[] Content, int? UserId, int? GroupId)>(q, new
         {
           request.Id
         });
 
         // A missing document and a document with no PDF both give null content here, and both
         // become not found.
-        if (scheme.Content == null)
+        if (pdf.Content == null)
           throw new NotFoundException();
 
         // Access is checked after existence, but a denial also throws not found, so a caller
         // cannot tell an unreadable document from a missing one.
-        if (!_userService.CanReadDocument(scheme.UserId, scheme.GroupId, user))
+        if (!_userService.CanReadDocument(pdf.UserId, pdf.GroupId, user))
           throw new NotFoundException();
         
-        return scheme.Content;
+        return pdf.Content;
       }
     }
   }

@@ -40,9 +40,9 @@ namespace Belbeno.Oik.Web.Features.Documents
       public async Task<string> Handle(Request request, CancellationToken cancellationToken)
       {
         var user = _userService.GetCurrentUserInfo();
-        var c = _userService.GetCurrentUserInfrastructure();
+        var infr = _userService.GetCurrentUserInfrastructure();
 
-        using var sql = c.CreateOikSqlConnection();
+        using var sql = infr.CreateOikSqlConnection();
         await sql.OpenAsync(cancellationToken);
 
         // Owner and group come from oik_doc; the content is joined in, so a document that is not a

@@ -74,9 +74,9 @@ namespace Belbeno.Oik.Web.Features.Documents
       public async Task<Response> Handle(Request request, CancellationToken cancellationToken)
       {
         var user = _userService.GetCurrentUserInfo();
-        var c = _userService.GetCurrentUserInfrastructure();
+        var infr = _userService.GetCurrentUserInfrastructure();
 
-        using var sql = c.CreateOikSqlConnection();
+        using var sql = infr.CreateOikSqlConnection();
         await sql.OpenAsync(cancellationToken);
 
         const string docQuery = "SELECT user_id, group_id FROM oik_doc WHERE id = @DocId";

@@ -69,9 +69,9 @@ namespace Belbeno.Oik.Web.Features.Documents
       public async Task<Response> Handle(Request request, CancellationToken cancellationToken)
       {
         var user = _userService.GetCurrentUserInfo();
-        var c = _userService.GetCurrentUserInfrastructure();
+        var infr = _userService.GetCurrentUserInfrastructure();
 
-        using var sql = c.CreateOikSqlConnection();
+        using var sql = infr.CreateOikSqlConnection();
         await sql.OpenAsync(cancellationToken);
 
         const string docQuery = "SELECT user_id, group_id FROM oik_doc WHERE id = @DocId";
@@ -102,14 +102,14 @@ namespace Belbeno.Oik.Web.Features.Documents
           "WHERE sch.id = @DocId " +
           "ORDER BY t.priority, pl.created_time";
 
-        var placardsType = await sql.DbConnection.QueryAsync<Response.Dto>(q, new
+        var placards = await sql.DbConnection.QueryAsync<Response.Dto>(q, new
         {
           DocId = request.Id
         });
 
         return new Response
         {
-          Placards = placardsType.ToList()
+          Placards = placards.ToList()
         };
       }
     }

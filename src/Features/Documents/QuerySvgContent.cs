@@ -39,9 +39,9 @@ namespace Belbeno.Oik.Web.Features.Documents
       public async Task<string> Handle(Request request, CancellationToken cancellationToken)
       {
         var user = _userService.GetCurrentUserInfo();
-        var c = _userService.GetCurrentUserInfrastructure();
+        var infr = _userService.GetCurrentUserInfrastructure();
         
-        using var sql = c.CreateOikSqlConnection();
+        using var sql = infr.CreateOikSqlConnection();
         await sql.OpenAsync(cancellationToken);
         
         const string q = "SELECT content, doc.user_id, doc.group_id " +
