@@ -26,7 +26,7 @@ namespace Belbeno.Oik.Web.Features.Placards
         /// </summary>
         [HttpGet]
         [ProducesResponseType(200)]
-        public async Task<ActionResult<QueryActivePlacards.Response>> GetAсtivePlacards()
+        public async Task<ActionResult<QueryActivePlacards.Response>> GetActivePlacards()
         {
             var response = await _mediator.Send(new QueryActivePlacards.Request());
 

@@ -37,7 +37,7 @@ namespace Belbeno.Oik.Web.Features.PlannedCharts
         [HttpGet("{id:guid}")]
         [ProducesResponseType(200)]
         [ProducesResponseType(403)]
-        public async Task<ActionResult<QueryPlannedChart.Response>> GetPlanedChart([FromRoute] QueryPlannedChart.Request request)
+        public async Task<ActionResult<QueryPlannedChart.Response>> GetPlannedChart([FromRoute] QueryPlannedChart.Request request)
         {
             var result = await _mediator.Send(request);
             return result;

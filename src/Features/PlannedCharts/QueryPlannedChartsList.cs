@@ -24,7 +24,7 @@ namespace Belbeno.Oik.Web.Features.PlannedCharts
         public class Response
         {
             [JsonProperty("pc")]
-            public List<Dto> PlanedCharts { get; init; }
+            public List<Dto> PlannedCharts { get; init; }
 
             public class Dto
             {
@@ -61,7 +61,7 @@ namespace Belbeno.Oik.Web.Features.PlannedCharts
                 // An empty table yields an empty list, not null.
                 return new Response
                 {
-                    PlanedCharts = response.ToList()
+                    PlannedCharts = response.ToList()
                 };
             }
         }

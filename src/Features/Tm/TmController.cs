@@ -52,7 +52,7 @@ namespace Belbeno.Oik.Web.Features.Tm
         [HttpGet("lists/{id:guid}")]
         [ProducesResponseType(200)]
         [ProducesResponseType(404)]
-        public async Task<ActionResult<QueryTmTagList.Response>> GetDocument([FromRoute] QueryTmTagList.Request request)
+        public async Task<ActionResult<QueryTmTagList.Response>> GetTmTagList([FromRoute] QueryTmTagList.Request request)
         {
             var response = await _mediator.Send(request);
             return response;
