@@ -3,7 +3,10 @@
 # oik.sql. Safe to run twice.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
-pg_ctlcluster 15 main start >/dev/null 2>&1 || pg_ctlcluster 15 main status >/dev/null
+# A server ended just before (as when a session stops) can hold its lock file a little longer: wait for it.
+started() { pg_ctlcluster 15 main start >/dev/null 2>&1 || pg_ctlcluster 15 main status >/dev/null; }
+for _ in $(seq 30); do started && break; sleep 1; done
+started
 as_postgres() { su postgres -c "psql -v ON_ERROR_STOP=1 -qtA $*"; }
 [ "$(as_postgres "-c \"SELECT 1 FROM pg_roles WHERE rolname = 'oik'\"")" = 1 ] ||
   as_postgres "-c \"CREATE ROLE oik LOGIN PASSWORD 'oik'\""
